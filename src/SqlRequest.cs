@@ -72,7 +72,7 @@ namespace AzureCustomerWebsite
     }
 
     public async Task ExecuteQuery(JsonTextWriter jsonWriter, SqlCommand command) {
-      using (SqlDataReader dataReader = await command.ExecuteReaderAsync(CommandBehavior.CloseConnection).ConfigureAwait(continueOnCapturedContext: false))
+      using (SqlDataReader dataReader = await command.ExecuteReaderAsync().ConfigureAwait(continueOnCapturedContext: false))
       {
         this.HttpContext.Response.ContentType = "application/json";
         jsonWriter.WriteStartArray();
