@@ -57,7 +57,7 @@ namespace AzureCustomerWebsite
         {
           throw new ServerException(400, string.Format("Invalid request body: {0}", e.Message), e);
         }
-        if (request.SqlStatements.Count == 0)
+        if (request.SqlStatements == null || request.SqlStatements.Count == 0)
         {
           throw new ServerException(400, "Invalid request body: no statements");
         }
